@@ -50,7 +50,7 @@ namespace GameDataJSON
         /// </summary>
         public async Task<JArray> GetAsyncHttp(string metaType)
         {
-            HttpResponseMessage response = await httpClient.GetAsync(@"https://open-api.bser.io/v1/data/" + metaType).ConfigureAwait(continueOnCapturedContext: false);
+            HttpResponseMessage response = await httpClient.GetAsync(Properties.Settings.Default.DataServiceAddress + metaType).ConfigureAwait(continueOnCapturedContext: false);
             string responseBody = await response.Content.ReadAsStringAsync();
             JObject j = JObject.Parse(responseBody);
             JArray array = (JArray)j["data"];
@@ -70,7 +70,9 @@ namespace GameDataJSON
             Skill();
             Map();
 
-            Process.Start(Application.StartupPath + "/Out");
+            // Mono cannot shell-execute a folder on Unix, so the folder is handed to xdg-open there.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", Application.StartupPath + "/Out");
+            else Process.Start(Application.StartupPath + "/Out");
         }
 
         /// <summary>

@@ -14,5 +14,16 @@ namespace GameDataJSON.Properties
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://open-api.bser.io/v1/data/")]
+        public string DataServiceAddress
+        {
+            get
+            {
+                return ((string)(this["DataServiceAddress"]));
+            }
+        }
     }
 }
