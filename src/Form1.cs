@@ -46,11 +46,13 @@ namespace GameDataJSON
         }
 
         /// <summary>
-        /// Returns the "data" array of the response, or null if the body has no such property.
+        /// Returns the "data" array of the response, or null if the body has no such property;
+        /// an error status throws.
         /// </summary>
         public async Task<JArray> GetAsyncHttp(string metaType)
         {
             HttpResponseMessage response = await httpClient.GetAsync(Properties.Settings.Default.DataServiceAddress + metaType).ConfigureAwait(continueOnCapturedContext: false);
+            response.EnsureSuccessStatusCode();
             string responseBody = await response.Content.ReadAsStringAsync();
             JObject j = JObject.Parse(responseBody);
             JArray array = (JArray)j["data"];
@@ -59,20 +61,34 @@ namespace GameDataJSON
 
         /// <summary>
         /// The four exports are started without being awaited, so they run concurrently, and the
-        /// folder may open before any file is written.
+        /// folder may open before any file is written; a failed export is shown in a message box.
         /// </summary>
         public void OnClick()
         {
             if (!Directory.Exists("./Out")) Directory.CreateDirectory("./Out");
 
-            Character();
-            Item();
-            Skill();
-            Map();
+            Report(Character(), "character.json");
+            Report(Item(), "item.json");
+            Report(Skill(), "skill.json");
+            Report(Map(), "map.json");
 
             // Mono cannot shell-execute a folder on Unix, so the folder is handed to xdg-open there.
             if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", Application.StartupPath + "/Out");
             else Process.Start(Application.StartupPath + "/Out");
+        }
+
+        /// <summary>
+        /// Waits for one export on the form's thread and tells the user when it fails, since its
+        /// file is then not written.
+        /// </summary>
+        async void Report(Task export, string fileName)
+        {
+            try{
+                await export;
+            }
+            catch (Exception ex){
+                MessageBox.Show(ex.Message, "Out/" + fileName + " was not written");
+            }
         }
 
         /// <summary>

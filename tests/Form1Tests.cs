@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -70,6 +71,43 @@ namespace GameDataJSON.Tests
         {
             Assert.True(File.Exists(Path.Combine(start.Dir, "Out", "map.json")));
             Assert.Equal(Application.StartupPath + "/Out", File.ReadAllText(Path.Combine(start.Dir, "opened")).Trim());
+        }
+
+        [Fact]
+        public void StartTellsTheUserWhichExportsFailed()
+        {
+            // Without In/lang.json the character and item exports fail; each message box is noted by
+            // its caption and closed.
+            string dir = Path.Combine(start.Dir, "NoLang");
+            Directory.CreateDirectory(Path.Combine(dir, "In"));
+            File.Copy(Path.Combine(start.Dir, "In", "map.json"), Path.Combine(dir, "In", "map.json"));
+            List<string> told = new List<string>();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().LastOrDefault(f => !(f is Form1));
+                if (box == null) return;
+                told.Add(box.Text);
+                box.Close();
+            };
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                timer.Start();
+                new Form1();
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!(told.Count == 2 && File.Exists("Out/map.json") && File.Exists("Out/skill.json")) && watch.Elapsed.TotalSeconds < 30)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+            }
+            finally
+            {
+                timer.Dispose();
+                Directory.SetCurrentDirectory(start.Dir);
+            }
+            Assert.Equal(new[] { "Out/character.json was not written", "Out/item.json was not written" }, told.OrderBy(t => t));
         }
 
         [Fact]
