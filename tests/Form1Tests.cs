@@ -38,8 +38,16 @@ namespace GameDataJSON.Tests
 
             Directory.SetCurrentDirectory(Dir);
             Form = new Form1();
+            PumpUntil(() => File.Exists("opened") && new[] { "character", "item", "skill", "map" }.All(n => File.Exists("Out/" + n + ".json")), 60);
+        }
+
+        /// <summary>
+        /// Pumps messages, which the exports' awaits need, until done holds or the seconds pass.
+        /// </summary>
+        public static void PumpUntil(Func<bool> done, double seconds)
+        {
             Stopwatch watch = Stopwatch.StartNew();
-            while (!(File.Exists("opened") && new[] { "character", "item", "skill", "map" }.All(n => File.Exists("Out/" + n + ".json"))) && watch.Elapsed.TotalSeconds < 60)
+            while (!done() && watch.Elapsed.TotalSeconds < seconds)
             {
                 Application.DoEvents();
                 Thread.Sleep(10);
@@ -95,12 +103,7 @@ namespace GameDataJSON.Tests
             {
                 timer.Start();
                 new Form1();
-                Stopwatch watch = Stopwatch.StartNew();
-                while (!(told.Count == 2 && File.Exists("Out/map.json") && File.Exists("Out/skill.json")) && watch.Elapsed.TotalSeconds < 30)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(10);
-                }
+                StartFixture.PumpUntil(() => told.Count == 2 && File.Exists("Out/map.json") && File.Exists("Out/skill.json"), 30);
             }
             finally
             {
