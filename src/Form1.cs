@@ -260,7 +260,7 @@ namespace GameDataJSON
         {
             JArray apiSkill = await GetAsyncHttp("SkillGroup");
 
-            JObject jsonChar = new JObject();
+            JObject jsonSkill = new JObject();
             foreach (JObject skill in apiSkill)
             {
                 string code = skill["group"].ToString();
@@ -284,51 +284,51 @@ namespace GameDataJSON
                         switch (button){
                             case 1:
                                 j.Add("button", "T");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 2:
                                 j.Add("button", "Q");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 3:
                                 j.Add("button", "W");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 4:
                                 j.Add("button", "E");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 5:
                                 j.Add("button", "R");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 6:
                                 j.Add("button", "Q");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 7:
                                 j.Add("button", "W");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 8:
                                 j.Add("button", "E");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                             case 9:
                                 j.Add("button", "R");
-                                jsonChar.Add(code, j);
+                                jsonSkill.Add(code, j);
                                 break;
                         }
                         break;
                     case 3:
                         j.Add("type", "weapon");
-                        jsonChar.Add(code, j);
+                        jsonSkill.Add(code, j);
                         break;
                 }
             }
 
             if (!Directory.Exists("./Out")) Directory.CreateDirectory("./Out");
-            File.WriteAllText(@"./Out/skill.json", jsonChar.ToString());
+            File.WriteAllText(@"./Out/skill.json", jsonSkill.ToString());
         }
 
         /// <summary>
