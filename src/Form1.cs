@@ -55,8 +55,7 @@ namespace GameDataJSON
             response.EnsureSuccessStatusCode();
             string responseBody = await response.Content.ReadAsStringAsync();
             JObject j = JObject.Parse(responseBody);
-            JArray array = (JArray)j["data"];
-            return array;
+            return (JArray)j["data"];
         }
 
         /// <summary>
